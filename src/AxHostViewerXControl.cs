@@ -16,6 +16,13 @@ namespace VncViewerHost
         private readonly Timer _vncRefreshTimer;
         //this serial number can be customize by product.
         private const string SERIAL_NUMBER = "0000-0-0000-000000";
+        private AxCSC_ViewerXControl _vncViewer;
+
+        public AxCSC_ViewerXControl VncViewer
+        {
+            get => _vncViewer;
+            private set { _vncViewer = value; OnPropertyChanged(); }
+        }
 
         public AxHostViewerXControl()
         {
