@@ -1,7 +1,7 @@
-// Stand-in for the third party's ActiveX VNC viewer (its interop namespaces ViewerX and AxViewerX),
-// which can't run here: there is no COM, and Mono's AxHost can't create its window. Written from the
-// control's calls and RFC 6143: a VNC client for RFB 3.8 with security type None that decodes Raw
-// rectangles only, whatever Encoding is set. MessageBoxes is kept as set; it shows none.
+// Stand-in for the ActiveX VNC viewer (interop namespaces ViewerX, AxViewerX), which can't run here:
+// there is no COM, and Mono's AxHost can't create its window. Written from the control's calls and
+// RFC 6143: a VNC client for RFB 3.8, security type None, decoding Raw rectangles only whatever
+// Encoding is set. MessageBoxes is kept as set; it shows none.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -13,12 +13,14 @@ using System.Windows.Forms;
 
 namespace ViewerX
 {
-    public enum VNCEncoding { RFB_RAW, RFB_ULTRA }
+    public enum VNCEncoding { RFB_ULTRA }
     public enum ScreenStretchMode { SSM_NONE, SSM_ASPECT }
 }
 
 namespace AxViewerX
 {
+    using ViewerX;
+
     public class AxCSC_ViewerXControl : Control
     {
         private readonly object _sendLock = new object();
@@ -26,7 +28,7 @@ namespace AxViewerX
         private Stream _stream;
         private Bitmap _screen;
         private bool _connecting;
-        private ViewerX.ScreenStretchMode _stretchMode;
+        private ScreenStretchMode _stretchMode;
 
         public AxCSC_ViewerXControl() => DoubleBuffered = true;
 
@@ -36,13 +38,13 @@ namespace AxViewerX
         public string HostIP { get; set; }
         public int Port { get; set; }
         public bool ViewOnly { get; set; }
-        public ViewerX.VNCEncoding Encoding { get; set; }
+        public VNCEncoding Encoding { get; set; }
         public string DisconnectedText { get; set; }
         public string ConnectingText { get; set; }
         public bool MessageBoxes { get; set; }
         public bool Connected { get; private set; }
 
-        public ViewerX.ScreenStretchMode StretchMode
+        public ScreenStretchMode StretchMode
         {
             get => _stretchMode;
             set { _stretchMode = value; Invalidate(); }
@@ -52,7 +54,7 @@ namespace AxViewerX
         public long ScreenBitmap { get { lock (_screen) return _screen.GetHbitmap().ToInt64(); } }
 
         // Remote pixels per viewer pixel: 1, or the largest scale that fits the viewer, keeping the aspect.
-        private float ScreenScale => StretchMode == ViewerX.ScreenStretchMode.SSM_ASPECT
+        private float ScreenScale => StretchMode == ScreenStretchMode.SSM_ASPECT
             ? Math.Min((float)Width / _screen.Width, (float)Height / _screen.Height) : 1f;
 
         public void ConnectAsync()
