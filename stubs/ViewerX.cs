@@ -106,7 +106,7 @@ namespace AxViewerX
             }
             catch (Exception)
             {
-                // Whatever ends the session (Disconnect, the server, a failed connection) ends up here.
+                // A failed connection, Disconnect() or the server's close: the session ends below.
             }
             finally
             {
