@@ -19,6 +19,8 @@ namespace VncViewerHost
             {
                 components.Dispose();
             }
+            if (disposing)
+                _vncRefreshTimer.Dispose();
             base.Dispose(disposing);
         }
 

@@ -28,12 +28,12 @@ namespace VncViewerHost
         {
             // Refresh every 20000 ms (20 s). The timer starts disabled and runs only between the
             // viewer's connected and disconnected events.
-            _vncRefreshTimer = new Timer(20000d);
+            _vncRefreshTimer = new Timer(20000d) { SynchronizingObject = this };
             InitializeComponent();
             try
             {
-                // With no SynchronizingObject set, Elapsed fires on a thread-pool thread, not the
-                // UI thread.
+                // SynchronizingObject is this control, so Elapsed fires on the UI thread, where the
+                // viewer may be used.
                 _vncRefreshTimer.Elapsed += (s, e) => VncRefresh();
                 VncViewer = new AxCSC_ViewerXControl   { Visible = false };
                 // Set ViewOnly to false to enabled keyboard and mouse control
@@ -56,9 +56,9 @@ namespace VncViewerHost
 
         private void AxHostViewerXControl_Load(object sender, EventArgs args)
         {
-            // Load replaces the viewer built in the constructor, so only settings made on this
-            // instance apply to the viewer that is shown and wired to events.
-            VncViewer = new AxCSC_ViewerXControl();
+            // Load shows the viewer built in the constructor, with its settings; it builds one only
+            // if the constructor could not.
+            VncViewer = VncViewer ?? new AxCSC_ViewerXControl();
             //double buffer for better performance
             SetStyle(ControlStyles.OptimizedDoubleBuffer, true);
             SetStyle(ControlStyles.AllPaintingInWmPaint, true);

@@ -72,9 +72,11 @@ public class ControlTests : IDisposable
     {
         string changed = null;
         _control.PropertyChanged += (s, e) => changed = e.PropertyName;
+        var built = _control.VncViewer;
         _form.Show();
         Application.DoEvents();
         Assert.Equal("VncViewer", changed);
+        Assert.Same(built, _control.VncViewer);
         Assert.Same(_control, _control.VncViewer.Parent);
         Assert.Equal(_control.ClientRectangle, _control.VncViewer.Bounds);
         Assert.Equal(ViewerX.VNCEncoding.RFB_ULTRA, _control.VncViewer.Encoding);
@@ -101,6 +103,11 @@ public class ControlTests : IDisposable
         Sh("DISPLAY=:58 xsetroot -solid blue");
         _control.VncRefresh();
         Assert.True(Pump(() => Colour() == Color.Blue.ToArgb()));
+        var timer = (System.Timers.Timer)typeof(AxHostViewerXControl).GetField("_vncRefreshTimer", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(_control);
+        timer.Interval = 100;
+        Thread refreshing = null;
+        timer.Elapsed += (s, e) => refreshing = Thread.CurrentThread;
+        Assert.True(Pump(() => refreshing == Thread.CurrentThread));
     }
 
     [Fact]
